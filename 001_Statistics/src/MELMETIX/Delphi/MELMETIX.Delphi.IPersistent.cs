@@ -1,0 +1,7 @@
+namespace MELMETIX.Delphi
+{
+    public interface IPersistent
+    {
+        void DefineProperties(Filer filer);
+    }
+}

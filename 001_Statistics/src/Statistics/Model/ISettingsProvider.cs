@@ -1,0 +1,8 @@
+namespace Statistics.Model
+{
+    public interface ISettingsProvider
+    {
+        SettingsData GetSettings();
+        void SaveSettings(SettingsData value);
+    }
+}
