@@ -4,7 +4,7 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Security;
 using MELMETIX.Comm;
-using MELMETIX.Comm.Client;
+using static MELMETIX.Comm.Client;
 using System.Xml;
 using MELMETIX.Delphi.Types;
 using System.Threading.Tasks;
@@ -230,7 +230,7 @@ namespace Statistics.Model
                 .Select(a => new VfsItem
                 {
                     Url = a.url,
-                    Owner = a.url.StartsWith("vfs://personal/", StringComparison.InvariantCultureIgnoreCase) ? a.a.a.userInfo.UserName : ""
+                    Owner = a.url.StartsWith("vfs://personal/", StringComparison.InvariantCultureIgnoreCase) ? a.a.userInfo.UserName : ""
                 });
         }
 

@@ -4,6 +4,7 @@ namespace Statistics.Service
 {
     public enum DialogButton { OK, OKCancel, YesNo, YesNoCancel };
     public enum DialogResult { Cancel, No, None, OK, Yes}
+    public enum DialogIcon { None, Information, Question, Warning, Error };
 
     public interface IUIService
     {

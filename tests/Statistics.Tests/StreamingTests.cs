@@ -1,0 +1,74 @@
+using System.IO;
+using MELMETIX.Delphi;
+using MELMETIX.Delphi.Types;
+using Xunit;
+
+namespace Statistics.Tests
+{
+    public class StreamingTests
+    {
+        private static MemoryStream Write(System.Action<Writer> write)
+        {
+            var stream = new MemoryStream();
+            using (var writer = new Writer(stream, 16))
+                write(writer);
+            stream.Position = 0;
+            return stream;
+        }
+
+        [Fact]
+        public void WhatWriteStateWritesReadStateReadsBack()
+        {
+            var rights = new TRightsData { App = TFeatureAppID.fiAppWeb, LicenseLevel = TFeatureLicenseLevelID.fiLLDeveloper };
+            rights.SetFeature(TFeatureID.fiExport, true, false);
+            rights.SetFeature(TFeatureID.fiXBone, false, true);
+            var written = new TClientLoginResultMaintenanceData
+            {
+                // Values for each integer form: Int8, Int16 (also negative) and Int32.
+                ServerVersion = new TMelmetixVersionInformation(13, 300, 70000, -5),
+                Rights = rights,
+                UserName = "Jürgen",
+                LicenseLevelCaption = new string('x', 300),
+                DisableSmiley = true,
+                ErrorCode = -100000
+            };
+
+            var read = (TClientLoginResultMaintenanceData)new Reader(Write(w => w.WriteState(written)), 16).ReadState(null);
+
+            Assert.Equal("13300 build 70000", read.ServerVersion.ToString());
+            Assert.Equal(-5, read.ServerVersion.ReferenceBuild);
+            Assert.Equal("Jürgen", read.UserName);
+            Assert.Equal(written.LicenseLevelCaption, read.LicenseLevelCaption);
+            Assert.Null(read.LicenseLevel);
+            Assert.True(read.DisableSmiley);
+            Assert.False(read.AnonymousUsageStatistics);
+            Assert.Equal(-100000, read.ErrorCode);
+            Assert.Equal(TFeatureAppID.fiAppWeb, read.Rights.App);
+            Assert.Equal(TFeatureLicenseLevelID.fiLLDeveloper, read.Rights.LicenseLevel);
+            Assert.True(read.Rights.FeatureEnabled(TFeatureID.fiExport));
+            Assert.False(read.Rights.FeatureVisible(TFeatureAppID.fiAppWeb, TFeatureID.fiExport));
+            Assert.False(read.Rights.FeatureEnabled(TFeatureID.fiXBone));
+            Assert.True(read.Rights.FeatureVisible(TFeatureAppID.fiAppWeb, TFeatureID.fiXBone));
+            Assert.False(read.Rights.FeatureEnabled(TFeatureID.fiLogon));
+        }
+
+        [Fact]
+        public void AWrongSignatureOrAnUnknownPropertyIsAReadError()
+        {
+            var noSignature = Write(w => w.WriteString("TMelmetixVersionInformation"));
+            var e = Assert.Throws<Reader.EReadError>(() => new Reader(noSignature, 16).ReadState(null));
+            Assert.Equal("Invalid image", e.Message);
+
+            var unknown = Write(w =>
+            {
+                w.WriteSignature();
+                w.WriteString("TMelmetixVersionInformation");
+                w.WriteStr("Revision");
+                w.WriteInteger(1);
+                w.WriteListEnd();
+            });
+            e = Assert.Throws<Reader.EReadError>(() => new Reader(unknown, 16).ReadState(null));
+            Assert.Equal("Invalid property value: Revision", e.Message);
+        }
+    }
+}
