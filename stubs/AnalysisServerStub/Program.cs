@@ -1,6 +1,7 @@
 // Stand-in for the analysis server: starts AnalysisServer on 127.0.0.1 and answers until Ctrl+C.
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using MELMETIX.Comm;
 
@@ -38,26 +39,32 @@ namespace AnalysisServerStub
             }
 
             var certificate = useSsl ? AnalysisServer.CreateCertificate() : null;
-            if (certificate != null)
+            var stop = new ManualResetEventSlim();
+            Action<PosixSignalContext> stopOnSignal = context =>
             {
-                // The client validates certificates as usual, so this one is trusted while the server runs.
-                AnalysisServer.Trust(certificate, true);
-                AppDomain.CurrentDomain.ProcessExit += (sender, e) => AnalysisServer.Trust(certificate, false);
-            }
-
+                context.Cancel = true;
+                stop.Set();
+            };
+            using (PosixSignalRegistration.Create(PosixSignal.SIGINT, stopOnSignal))
+            using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, stopOnSignal))
             using (var server = new AnalysisServer(port, password, build, structureFile, certificate))
             {
-                server.Log = Console.Out;
-                server.Start();
-                Console.WriteLine("Stand-in analysis server listening on 127.0.0.1:{0}{1}; Ctrl+C stops it.",
-                    server.Port, useSsl ? " with SSL" : "");
-                var stop = new ManualResetEventSlim();
-                Console.CancelKeyPress += (sender, e) =>
+                // The client validates certificates as usual, so this one is trusted while the server runs.
+                if (certificate != null)
+                    AnalysisServer.Trust(certificate, true);
+                try
                 {
-                    e.Cancel = true;
-                    stop.Set();
-                };
-                stop.Wait();
+                    server.Log = Console.Out;
+                    server.Start();
+                    Console.WriteLine("Stand-in analysis server listening on 127.0.0.1:{0}{1}; Ctrl+C stops it.",
+                        server.Port, useSsl ? " with SSL" : "");
+                    stop.Wait();
+                }
+                finally
+                {
+                    if (certificate != null)
+                        AnalysisServer.Trust(certificate, false);
+                }
             }
             return 0;
         }
