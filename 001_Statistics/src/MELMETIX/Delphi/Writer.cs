@@ -73,7 +73,8 @@ namespace MELMETIX.Delphi
             if (bytes.Length <= 255)
             {
                 WriteValue(ValueType.String);
-                WriteStr(value ?? string.Empty);
+                Write((byte)bytes.Length);
+                Write(bytes);
             }
             else
             {
