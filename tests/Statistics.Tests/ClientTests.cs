@@ -83,6 +83,19 @@ namespace Statistics.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task AConnectionThatEndsInsideABlockIsAnEndOfStream()
+        {
+            // The header promises 10 bytes; the peer closed after 3 of them. Run aside, so a read
+            // that waits on forever fails the test as a timeout.
+            var wire = new byte[] { 10, 0, 0, 0, 1, 1, 2, 3 };
+            var timeout = TimeSpan.FromSeconds(5);
+            await Assert.ThrowsAsync<EndOfStreamException>(() => System.Threading.Tasks.Task.Run(
+                () => new Client.ReceiveStream(new MemoryStream(wire)).Read(new byte[10], 0, 10)).WaitAsync(timeout));
+            await Assert.ThrowsAsync<EndOfStreamException>(() => System.Threading.Tasks.Task.Run(
+                () => new Client.ReceiveStream(new MemoryStream(wire)).ReadAsync(new byte[10], 0, 10)).WaitAsync(timeout));
+        }
+
+        [Fact]
         public void Crc32IsTheStandardOne()
         {
             Assert.Equal(0xCBF43926u, Crc32.Compute(Encoding.ASCII.GetBytes("123456789")));

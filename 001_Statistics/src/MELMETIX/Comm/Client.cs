@@ -753,8 +753,9 @@ namespace MELMETIX.Comm
 
 		public static void ReadBuffer (Stream s, byte[] buffer, int bytesToRead)
 		{
-			for (int bytesRead = 0; bytesRead < bytesToRead; bytesRead += s.Read (buffer, bytesRead, bytesToRead - bytesRead))
-			;
+			for (int bytesRead = 0, count; bytesRead < bytesToRead; bytesRead += count)
+				if ((count = s.Read (buffer, bytesRead, bytesToRead - bytesRead)) == 0)
+					throw new EndOfStreamException ();
 		}
 
 		public static void ReadBuffer (Stream s, byte[] buffer)
@@ -764,8 +765,9 @@ namespace MELMETIX.Comm
 
 		public static async Task ReadBufferAsync (Stream s, byte[] buffer, int bytesToRead, CancellationToken cancellationToken)
 		{
-			for (int bytesRead = 0; bytesRead < bytesToRead; bytesRead += await s.ReadAsync (buffer, bytesRead, bytesToRead - bytesRead,cancellationToken).ConfigureAwait (false))
-			;
+			for (int bytesRead = 0, count; bytesRead < bytesToRead; bytesRead += count)
+				if ((count = await s.ReadAsync (buffer, bytesRead, bytesToRead - bytesRead,cancellationToken).ConfigureAwait (false)) == 0)
+					throw new EndOfStreamException ();
 
 		}
 
