@@ -135,13 +135,22 @@ namespace AnalysisServerStub
                     var header = new byte[4];
                     int first;
                     // A message is its initial header (type, compressed flag), then its blocks;
-                    // the end of the stream before a message ends the connection.
+                    // the end of the stream before a message ends the connection. An abandoned
+                    // message is dropped without an answer.
                     while ((first = stream.ReadByte()) >= 0)
                     {
                         ReadBuffer(stream, header);
                         var type = (MessageType)(first | header[0] << 8 | header[1] << 16 | header[2] << 24);
                         var data = new MemoryStream();
-                        new ReceiveStream(stream).CopyTo(data);
+                        try
+                        {
+                            new ReceiveStream(stream).CopyTo(data);
+                        }
+                        catch (EAbandonException)
+                        {
+                            Log.WriteLine("{0}: abandoned", type);
+                            continue;
+                        }
                         data.Position = 0;
                         Answer(stream, session, type, data);
                     }

@@ -41,6 +41,13 @@ namespace Statistics.Tests
                 Assert.Equal(TestData.Build, client.LoginResult.ServerVersion.Build);
                 Assert.True(client.LoginResult.Rights.FeatureEnabled(TFeatureID.fiLogon));
 
+                // A request whose body fails is abandoned: no answer of its own is left to read.
+                Assert.Throws<InvalidOperationException>(() => client.RequestStream(Client.MessageType.ClientPing, stream =>
+                {
+                    stream.WriteByte(1);
+                    throw new InvalidOperationException();
+                }));
+
                 var request = new XmlDocument();
                 request.LoadXml("<request type=\"dbstructure\" command=\"get\"/>");
                 var answer = client.RequestXml(request);

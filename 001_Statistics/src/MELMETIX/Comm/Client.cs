@@ -291,7 +291,9 @@ namespace MELMETIX.Comm
 
 			public void Abandon ()
 			{
+				// The receiver reads no data after an abandon header, so what is buffered is dropped.
 				header.Status = BlockHeader.HeaderStatus.Abandon;
+				bufferPos = 0;
 			}
 
 			public override bool CanRead {
@@ -947,7 +949,13 @@ namespace MELMETIX.Comm
 			try {
 				await new InitialHeader (messageType).WriteAsync (TransportStream).ConfigureAwait (false);
 				using (var ts = GetTransmitStream ())
-					streamRequestProc (ts);
+					try {
+						streamRequestProc (ts);
+					} catch {
+						// Ends the message as abandoned, so the server drops the half request.
+						ts.Abandon ();
+						throw;
+					}
 				var res = new RequestAnswer ();
 				await res.ReadAsync (this,cancellationToken).ConfigureAwait (false);
 				return res;
@@ -993,7 +1001,13 @@ namespace MELMETIX.Comm
 			try {
 				new InitialHeader (messageType).Write (TransportStream);
 				using (var ts = GetTransmitStream())
-					streamRequestProc (ts);
+					try {
+						streamRequestProc (ts);
+					} catch {
+						// Ends the message as abandoned, so the server drops the half request.
+						ts.Abandon ();
+						throw;
+					}
 				var res = new RequestAnswer ();
 				res.Read (this);
 				return res;
