@@ -24,7 +24,7 @@ namespace Statistics.Tests
             rights.SetFeature(TFeatureID.fiXBone, false, true);
             var written = new TClientLoginResultMaintenanceData
             {
-                // Values for each integer form: Int8, Int16 (also negative) and Int32.
+                // Values for each integer form: Int8 (also negative), Int16 and Int32 (also negative).
                 ServerVersion = new TMelmetixVersionInformation(13, 300, 70000, -5),
                 Rights = rights,
                 UserName = "Jürgen",

@@ -429,8 +429,8 @@ namespace MELMETIX.Delphi
             switch (ReadValue())
             {
                 case ValueType.Int8:
-                    // Int8 is read as an unsigned byte, so a stored 0xFF gives 255, not -1.
-                    return Read();
+                    // Int8 is signed, so a stored 0xFF gives -1.
+                    return (sbyte)Read();
                 case ValueType.Int16:
                     var bytes = new byte[2];
                     Read(bytes);

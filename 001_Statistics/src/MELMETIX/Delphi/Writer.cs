@@ -94,7 +94,7 @@ namespace MELMETIX.Delphi
         /// </summary>
         public void WriteInteger(int value)
         {
-            if (value >= 0 && value <= sbyte.MaxValue)
+            if (value >= sbyte.MinValue && value <= sbyte.MaxValue)
             {
                 WriteValue(ValueType.Int8);
                 Write((byte)value);
