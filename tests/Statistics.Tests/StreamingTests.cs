@@ -53,6 +53,36 @@ namespace Statistics.Tests
         }
 
         [Fact]
+        public void NarrowIntegerPropertiesAndASignedInt8AreRead()
+        {
+            var stream = Write(w =>
+            {
+                w.WriteSignature();
+                w.WriteString("TNarrowIntegers");
+                w.WriteStr("SByte");
+                w.WriteValue(Filer.ValueType.Int8);
+                w.Write((byte)0xFF);
+                w.WriteStr("Short");
+                w.WriteInteger(-300);
+                w.WriteStr("Byte");
+                w.WriteInteger(200);
+                w.WriteStr("UShort");
+                w.WriteInteger(60000);
+                w.WriteStr("UInt");
+                w.WriteInteger(70000);
+                w.WriteListEnd();
+            });
+
+            var read = (TNarrowIntegers)new Reader(stream, 16).ReadState(null);
+
+            Assert.Equal(-1, read.SByte);
+            Assert.Equal(-300, read.Short);
+            Assert.Equal(200, read.Byte);
+            Assert.Equal(60000, read.UShort);
+            Assert.Equal(70000u, read.UInt);
+        }
+
+        [Fact]
         public void AWrongSignatureOrAnUnknownPropertyIsAReadError()
         {
             var noSignature = Write(w => w.WriteString("TMelmetixVersionInformation"));
@@ -70,5 +100,20 @@ namespace Statistics.Tests
             e = Assert.Throws<Reader.EReadError>(() => new Reader(unknown, 16).ReadState(null));
             Assert.Equal("Invalid property value: Revision", e.Message);
         }
+    }
+}
+
+namespace MELMETIX.Delphi.Types
+{
+    /// <summary>
+    /// A streamed class with the integer types narrower than int.
+    /// </summary>
+    public class TNarrowIntegers
+    {
+        public sbyte SByte { get; set; }
+        public short Short { get; set; }
+        public byte Byte { get; set; }
+        public ushort UShort { get; set; }
+        public uint UInt { get; set; }
     }
 }

@@ -551,13 +551,13 @@ namespace MELMETIX.Delphi
 
                 object value = null;
                 new TypeSwitchVoid()
-                    .Case(typeof(sbyte), () => value = ReadInteger())
-                    .Case(typeof(short), () => value = ReadInteger())
+                    .Case(typeof(sbyte), () => value = (sbyte)ReadInteger())
+                    .Case(typeof(short), () => value = (short)ReadInteger())
                     .Case(typeof(int), () => value = ReadInteger())
                     .Case(typeof(long), () => value = ReadInt64())
-                    .Case(typeof(byte), () => value = ReadInteger())
-                    .Case(typeof(ushort), () => value = ReadInteger())
-                    .Case(typeof(uint), () => value = ReadInteger())
+                    .Case(typeof(byte), () => value = (byte)ReadInteger())
+                    .Case(typeof(ushort), () => value = (ushort)ReadInteger())
+                    .Case(typeof(uint), () => value = (uint)ReadInteger())
                     .Case(typeof(string), () => value = ReadString())
                     .Case(typeof(char), () => value = ReadChar())
                     .Case(typeof(double), () => value = ReadDouble())
