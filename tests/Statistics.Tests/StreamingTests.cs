@@ -83,6 +83,19 @@ namespace Statistics.Tests
         }
 
         [Fact]
+        public void AnObjectAlreadyInAPropertyIsFilledInPlace()
+        {
+            var version = new TMelmetixVersionInformation(9, 9, 9, 9);
+            var info = new TClientLoginInfoData { Version = version };
+            var written = new TClientLoginInfoData { Version = new TMelmetixVersionInformation(13, 1, 2, 3) };
+
+            new Reader(Write(w => w.WriteState(written)), 16).ReadState(info);
+
+            Assert.Same(version, info.Version);
+            Assert.Equal(2, info.Version.Build);
+        }
+
+        [Fact]
         public void AWrongSignatureOrAnUnknownPropertyIsAReadError()
         {
             var noSignature = Write(w => w.WriteString("TMelmetixVersionInformation"));

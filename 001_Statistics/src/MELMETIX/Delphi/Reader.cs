@@ -579,11 +579,11 @@ namespace MELMETIX.Delphi
                             }
                             else
                             {
-                                // An existing object is filled in place, so value stays null here.
+                                // An existing object is filled in place and set back.
                                 var current = propInfo.GetValue(Instance, null);
                                 if (current != null)
                                 {
-                                    ReadInstance(current);
+                                    value = ReadInstance(current);
                                 }
                                 else
                                 {
