@@ -37,24 +37,33 @@ namespace Statistics.Model
 		public DocumentsIndex(string settingsDir)
 		{
 			conn = new SQLiteConnection(System.IO.Path.Combine(settingsDir, @"Search\Index.sqlite"), SQLiteOpenFlags.ReadOnly, false);
-			var table = conn.GetTableInfo("documentsindexstate");
-			// A missing table, or one that has an owner column, is read with the newer schema;
-			// otherwise the single document column is split into path and owner.
-			if (table == null || table.Any(i => string.Equals(i.Name, "owner", StringComparison.InvariantCultureIgnoreCase)))
+			try
 			{
-				// Keys are (url, owner) compared case-insensitively. A duplicate key makes
-				// ToDictionary throw, so the constructor fails.
-				documentIdHash = conn.DeferredQuery<DocumentsIndexState>("select owner, url, rowid from documentsindexstate").ToDictionary(d => Tuple.Create(d.Url, d.Owner), d => d.rowid, new KeyComparer());
-			}
-			else
-			{
-				documentIdHash = conn.DeferredQuery<DocumentsIndexStateOld>("select document, rowid from documentsindexstate").ToDictionary(d =>
+				var table = conn.GetTableInfo("documentsindexstate");
+				// A missing table, or one that has an owner column, is read with the newer schema;
+				// otherwise the single document column is split into path and owner.
+				if (table == null || table.Any(i => string.Equals(i.Name, "owner", StringComparison.InvariantCultureIgnoreCase)))
 				{
-					string owner, path;
-					SplitLegacyDocument(d.Document, out owner, out path);
-					// A null owner becomes "" so that the key matches items whose Owner is empty.
-					return Tuple.Create(path, owner ?? "");
-				}, d => d.rowid, new KeyComparer());
+					// Keys are (url, owner) compared case-insensitively. A duplicate key makes
+					// ToDictionary throw, so the constructor fails.
+					documentIdHash = conn.DeferredQuery<DocumentsIndexState>("select owner, url, rowid from documentsindexstate").ToDictionary(d => Tuple.Create(d.Url, d.Owner), d => d.rowid, new KeyComparer());
+				}
+				else
+				{
+					documentIdHash = conn.DeferredQuery<DocumentsIndexStateOld>("select document, rowid from documentsindexstate").ToDictionary(d =>
+					{
+						string owner, path;
+						SplitLegacyDocument(d.Document, out owner, out path);
+						// A null owner becomes "" so that the key matches items whose Owner is empty.
+						return Tuple.Create(path, owner ?? "");
+					}, d => d.rowid, new KeyComparer());
+				}
+			}
+			catch
+			{
+				// The connection is closed when the dictionary can't be built.
+				conn.Dispose();
+				throw;
 			}
 		}
 
