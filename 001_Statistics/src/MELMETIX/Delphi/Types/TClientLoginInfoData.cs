@@ -1,5 +1,3 @@
-using MELMETIX.Delphi.Types;
-
 namespace MELMETIX.Delphi.Types
 {
     /// <summary>
@@ -9,12 +7,8 @@ namespace MELMETIX.Delphi.Types
     {
         public TClientLoginInfoData()
         {
-            string s1, s2;
-            // DeviceId and IP are set through the two locals, so all four strings start out empty,
-            // never null.
-            UserName = Browser = s1 = s2 = string.Empty;
-            DeviceId = s1;
-            IP = s2;
+            // All four strings start out empty, never null.
+            UserName = Browser = DeviceId = IP = string.Empty;
             LanguageId = "w1";
         }
 
