@@ -366,8 +366,7 @@ namespace MELMETIX.Delphi
             CheckValue(ValueType.Double);
             var bytes = new byte[8];
             Read(bytes);
-            var intValue = BitConverter.ToDouble(bytes, 0);
-            return intValue;
+            return BitConverter.ToDouble(bytes, 0);
         }
 
         /// <summary>
@@ -380,8 +379,7 @@ namespace MELMETIX.Delphi
             CheckValue(ValueType.Single);
             var bytes = new byte[4];
             Read(bytes);
-            var intValue = BitConverter.ToSingle(bytes, 0);
-            return intValue;
+            return BitConverter.ToSingle(bytes, 0);
         }
 
         /// <summary>
@@ -396,8 +394,7 @@ namespace MELMETIX.Delphi
             Read(bytes);
             // The stored double is an OLE Automation date: whole days since 30 December 1899, with
             // the time as the fraction.
-            var doubleValue = BitConverter.ToDouble(bytes, 0);
-            return DateTime.FromOADate(doubleValue);
+            return DateTime.FromOADate(BitConverter.ToDouble(bytes, 0));
         }
 
         /// <summary>
@@ -453,8 +450,7 @@ namespace MELMETIX.Delphi
             CheckValue(ValueType.Int64);
             var bytes = new byte[8];
             Read(bytes);
-            var longValue = BitConverter.ToInt64(bytes, 0);
-            return longValue;
+            return BitConverter.ToInt64(bytes, 0);
         }
 
         /// <summary>
