@@ -575,16 +575,9 @@ namespace MELMETIX.Delphi
                             }
                             else
                             {
-                                // An existing object is filled in place and set back.
-                                var current = propInfo.GetValue(Instance, null);
-                                if (current != null)
-                                {
-                                    value = ReadInstance(current);
-                                }
-                                else
-                                {
-                                    value = ReadInstance(current);
-                                }
+                                // An existing object is filled in place and set back; where
+                                // there is none, ReadInstance makes a new one.
+                                value = ReadInstance(propInfo.GetValue(Instance, null));
                             }
                         }
                         else
