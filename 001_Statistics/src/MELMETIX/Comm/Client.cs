@@ -422,21 +422,21 @@ namespace MELMETIX.Comm
 
 			public override int Read (byte[] buffer, int offset, int count)
 			{
-				int revert = 0;
+				int bytesRead = 0;
 				while (count > 0) {
 					int Moved = Math.Min (header.DataSize - bufferPos, count);
 					Array.Copy (receiveBuffer, bufferPos, buffer, offset, Moved);
-					revert += Moved;
+					bytesRead += Moved;
 					offset += Moved;
 					bufferPos += Moved;
 					count -= Moved;
 					if (count > 0) {
 						if (header.Status == BlockHeader.HeaderStatus.LastBlock)
-							return revert;
+							return bytesRead;
 						ReadBlock ();
 					}
 				};
-				return revert;
+				return bytesRead;
 			}
 
 			public override async Task<int> ReadAsync (byte[] buffer, int offset, int count, CancellationToken cancellationToken)
