@@ -207,30 +207,30 @@ namespace Statistics.Model
                     a.userInfo,
                     recentDocument = XDocument.Load(a.fileName)
                 })
-                .SelectMany(a => a.recentDocument.Root.Elements("item"), (a, itemElement) => new { a, itemElement })
+                .SelectMany(a => a.recentDocument.Root.Elements("item"), (a, itemElement) => new { recent = a, itemElement })
                 .Where(a => a.itemElement.GetUtc("timestamputc") >= oldestDateUtc)
                 .Select(a => new
                 {
-                    a.a,
+                    a.recent,
                     documentElement = a.itemElement.Element("document")
                 })
                 .Where(a => a.documentElement != null)
                 .Select(a => new
                 {
-                    a.a,
+                    a.recent,
                     vfsAttr = a.documentElement.Attribute("vfs")
                 })
                 .Where(a => a.vfsAttr != null)
                 .Select(a => new
                 {
-                    a.a,
+                    a.recent,
                     url = a.vfsAttr.Value
                 })
                 .Where(a => !string.IsNullOrEmpty(a.url))
                 .Select(a => new VfsItem
                 {
                     Url = a.url,
-                    Owner = a.url.StartsWith("vfs://personal/", StringComparison.InvariantCultureIgnoreCase) ? a.a.userInfo.UserName : ""
+                    Owner = a.url.StartsWith("vfs://personal/", StringComparison.InvariantCultureIgnoreCase) ? a.recent.userInfo.UserName : ""
                 });
         }
 
