@@ -53,12 +53,9 @@ namespace Statistics.Model
             result.AppendLine(string.Format("Statistics collected at {0}", Timestamp.ToLocalTime()));
             result.AppendLine(string.Format("BI Suite build number: {0}", BuildNumber));
             result.AppendLine(string.Format("DBs: {0}, cubes: {1}, dimensions: {2}, hierarchies: {3}, levels: {4}, memberproperties: {5}, measures: {6}, kpis: {7}",
-                new object[]
-                {
-                    DatabaseCount, CubeCount, DimensionCount,
-                    HierarchyCount, LevelCount, MemberPropertyCount,
-                    MeasureCount, KpiCount
-                }));
+                DatabaseCount, CubeCount, DimensionCount,
+                HierarchyCount, LevelCount, MemberPropertyCount,
+                MeasureCount, KpiCount));
             result.AppendLine(string.Format("Number of documents in VFS: {0}", VfsFileCount));
             result.AppendLine();
             // NumberOfDays is the recent-usage window passed to the collector.
